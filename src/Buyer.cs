@@ -86,7 +86,7 @@ namespace PartsEstimate
             {
                 // Sized parts count as unpriced. E.g. unit 120 × Qty 3 adds 360 to the total and 3
                 // to have.
-                int unit = it.Sized ? 0 : Pricing.Unit(it).price;
+                int unit = it.Sized ? 0 : Pricing.Unit(it).Unit;
                 if (unit <= 0) { blocked += it.Qty; continue; }
                 have += it.Qty; total += unit * it.Qty;
             }
@@ -131,7 +131,7 @@ namespace PartsEstimate
             foreach (var it in e.ToBuy.ToList())
             {
                 if (it.Sized) continue;
-                int unit = Pricing.Unit(it).price;
+                int unit = Pricing.Unit(it).Unit;
                 if (unit <= 0) continue;
                 int made = 0;
                 try

@@ -5,6 +5,8 @@ using CMS.UI;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(PartsEstimate.EstimateMod), "Parts Estimate", "1.0.0", "PartsEstimate")]
+
 namespace PartsEstimate
 {
     /// <summary>
@@ -232,7 +234,7 @@ namespace PartsEstimate
                 // Starts as true, so a car that throws when read counts as gone.
                 try { gone = r.Car.gameObject == null || !r.Car.IsCarLoaded(); } catch { }
                 if (gone) return; // keep the last numbers rather than zeroing them
-                var fresh = Report.Build(r.Car, r.Reason, keepWatching: true);
+                var fresh = Report.Build(r.Car, r.Reason, quiet: true);
                 // Replace only if the same report is still open. If it was closed or swapped
                 // meanwhile, that choice stands.
                 if (ReferenceEquals(OpenReport, r)) OpenReport = fresh;
@@ -297,7 +299,7 @@ namespace PartsEstimate
             // As on the job key, refresh the targets before selecting, so the choice is made among
             // the current targets.
             Estimates.RefreshTargets();
-            Estimates.Select(r.Key);
+            Estimates.Select(r.Key, false);
 
             // Also put it on the shopping list itself so the shop looks for it,
             // the same way they do one at a time from the cart.

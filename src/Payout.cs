@@ -29,7 +29,7 @@ internal static class Payout
                 {
                     JobPart e = jobParts[pi];
                     if (e != null && !string.IsNullOrEmpty(e.ID))
-                        parts += Pricing.ListPrice(Game.ShopId(car, e.ID), false);
+                        parts += Pricing.ListPrice(Game.ShopId(car, e.ID), false, false, 0, 0, 0, 0);
                 }
             }
 

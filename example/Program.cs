@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using CMS.Containers;
+using CMS.Data;
+using CMS.UI;
+using CMS.UI.Windows;
+using MelonLoader;
+using UnityEngine;
+
+namespace PartsEstimate.Example
+{
+    /// <summary>
+    /// The host's part: builds the game's world from a garage file, loads the mod as MelonLoader
+    /// does and runs frames (Update, LateUpdate, OnGUI for mouse events and a Repaint) from commands.
+    /// </summary>
+    public sealed class Host
+    {
+        public const float FrameSeconds = 0.1f;
+        public readonly MelonMod Mod;
+        private List<GUI.Drawn> drawn = new List<GUI.Drawn>();
+
+        public Host(string garageFile)
+        {
+            World.Load(garageFile);
+            Mod = MelonHost.Load(Assembly.Load("PartsEstimate"));
+            Frame();
+        }
+
+        /// <summary>The pointer where GUI reads it: screen pixels from the top left.</summary>
+        private static Vector2 Pointer => new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
+
+        private void Frame(params Event[] mouse)
+        {
+            Time.unscaledTime += FrameSeconds;
+            // The game locks and hides the cursor outside its windows.
+            bool menu = World.Windows.open.Count > 0;
+            Cursor.lockState = menu ? CursorLockMode.None : CursorLockMode.Locked;
+            Cursor.visible = menu;
+            Mod.OnUpdate();
+            Mod.OnLateUpdate();
+            foreach (Event e in mouse.Append(new Event(EventType.Repaint, Pointer)))
+            {
+                Event.current = e;
+                GUI.BeginPass();
+                Mod.OnGUI();
+            }
+            drawn = GUI.Pass.ToList();
+            Event.current = null;
+            Input.Down.Clear();
+        }
+
+        private GUI.Drawn Find(string kind, string text)
+        {
+            var all = drawn.Where(d => d.Kind == kind && d.Text != null).ToList();
+            return all.FirstOrDefault(d => d.Text == text) ?? all.FirstOrDefault(d => d.Text.StartsWith(text, StringComparison.Ordinal));
+        }
+
+        private static Vector2 Centre(GUI.Drawn d) => new Vector2(d.Rect.x + d.Rect.width / 2f, d.Rect.y + d.Rect.height / 2f);
+
+        private static void PointAt(Vector2 p) { Input.mousePosition = new Vector3(p.x, Screen.height - p.y, 0f); }
+
+        private static Event Mouse(EventType type, Vector2 at, float wheel = 0f) => new Event(type, at) { delta = new Vector2(0f, wheel) };
+
+        /// <summary>Runs one command line; returns what it prints.</summary>
+        public string Run(string line)
+        {
+            int hash = line.IndexOf('#');
+            string[] a = (hash >= 0 ? line.Substring(0, hash) : line).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (a.Length == 0) return "";
+            string rest = string.Join(" ", a.Skip(1));
+            int N(int i) => int.Parse(a[i], CultureInfo.InvariantCulture);
+            switch (a[0])
+            {
+                case "key":
+                    Input.Down.Add(Enum.Parse<KeyCode>(a[1], true));
+                    Frame();
+                    return "";
+                case "wait":
+                    for (int i = 0, n = Math.Max(1, (int)Math.Round(float.Parse(a[1], CultureInfo.InvariantCulture) / FrameSeconds)); i < n; i++) Frame();
+                    return "";
+                case "click":
+                {
+                    GUI.Drawn b = Find("button", rest);
+                    if (b == null) return $"no button '{rest}' on the screen\n";
+                    Vector2 c = Centre(b);
+                    PointAt(c);
+                    Frame(Mouse(EventType.MouseDown, c), Mouse(EventType.MouseUp, c));
+                    return "";
+                }
+                case "drag":
+                case "scroll":
+                {
+                    int tail = a[0] == "drag" ? 2 : 1;
+                    string text = string.Join(" ", a.Skip(1).Take(a.Length - 1 - tail));
+                    GUI.Drawn l = Find("label", text);
+                    if (l == null) return $"no label '{text}' on the screen\n";
+                    Vector2 c = Centre(l);
+                    PointAt(c);
+                    if (a[0] == "scroll") { Frame(Mouse(EventType.ScrollWheel, c, N(a.Length - 1))); return ""; }
+                    Vector2 to = new Vector2(c.x + N(a.Length - 2), c.y + N(a.Length - 1));
+                    Frame(Mouse(EventType.MouseDown, c), Mouse(EventType.MouseDrag, to));
+                    PointAt(to);
+                    Frame(Mouse(EventType.MouseUp, to));
+                    return "";
+                }
+                case "screen": return ScreenText();
+                case "open": World.Windows.open.Add(Enum.Parse<WindowID>(a[1], true)); return "";
+                case "close": World.Windows.open.Remove(Enum.Parse<WindowID>(a[1], true)); return "";
+                case "point": World.Game.pointed = a[1] == "none" ? null : World.CarAt(N(1)); return "";
+                case "buywindow":
+                {
+                    ShopBuyWindow w = World.ShopBuy;
+                    w.itemID = a[1]; w.currentAmount = N(2); w.currentPrice = float.Parse(a[3], CultureInfo.InvariantCulture);
+                    w.specialGroup = a.Length > 4 && a[4] == "tire" ? SpecialGroup.Tire : a.Length > 4 && a[4] == "rim" ? SpecialGroup.Rim : SpecialGroup.None;
+                    w.currentWidth = w.specialGroup == SpecialGroup.Tire ? N(5) : 0;
+                    w.currentProfile = w.specialGroup == SpecialGroup.Tire ? N(6) : 0;
+                    w.currentSize = w.specialGroup == SpecialGroup.Tire ? N(7) : w.specialGroup == SpecialGroup.Rim ? N(5) : 0;
+                    w.currentET = w.specialGroup == SpecialGroup.Rim ? N(6) : 0;
+                    World.Windows.open.Add(WindowID.ShopBuy);
+                    w.UpdatePrice();
+                    return "";
+                }
+                case "pathtest":
+                    World.PathTest.connected = World.CarAt(N(1));
+                    World.PathTestWindow.UpdateCommand(PathTestDescType.Result);
+                    return "";
+                case "track":
+                    TrackManager.Instance = new TrackManager();
+                    World.TestTrack.DoneTest();
+                    return "";
+                case "garage":
+                    UnityEngine.Object.Destroy(TrackManager.Instance);
+                    TrackManager.Instance = null;
+                    return "";
+                case "endjob":
+                {
+                    Job job = World.Orders.Jobs.FirstOrDefault(j => j.id == N(1));
+                    if (job == null) return $"no job {a[1]}\n";
+                    World.Game.EndJob(job);
+                    return "";
+                }
+                case "input":
+                {
+                    // What the reads return while their keys (E, W, Tab) are held.
+                    Input.Held.UnionWith(new[] { KeyCode.E, KeyCode.W, KeyCode.Tab });
+                    string s = $"GameplayInteract {World.Input.GameplayInteract()} · GameplayMoveVertical {World.Input.GameplayMoveVertical()} · PieMenuOpen {World.Input.PieMenuOpen()}\n";
+                    Input.Held.Clear();
+                    return s;
+                }
+                case "state": return State();
+                default: return $"unknown command '{a[0]}'\n";
+            }
+        }
+
+        /// <summary>What the last frame drew, a line per row, top to bottom.</summary>
+        public string ScreenText()
+        {
+            var sb = new StringBuilder();
+            var shown = drawn.Where(d => !string.IsNullOrEmpty(d.Text) || d.Kind == "button");
+            foreach (var row in shown.GroupBy(d => (int)Math.Round(d.Rect.y / 2f)).OrderBy(g => g.Key))
+                sb.AppendLine(string.Join("  |  ", row.Select(d =>
+                    d.Kind == "button" ? "[" + d.Text + (d.Enabled ? "" : " (off)") + "]" : d.Kind == "texture" ? "<" + d.Text + ">" : d.Text)));
+            return sb.ToString();
+        }
+
+        public static string State()
+        {
+            var sb = new StringBuilder();
+            sb.AppendLine("money " + GlobalData.PlayerMoney.ToString(CultureInfo.InvariantCulture));
+            foreach (Inventory inv in World.Inventories)
+                sb.AppendLine("inventory " + inv.gameObject.name + ": " + string.Join(", ", inv.items
+                    .GroupBy(i => (i.ID, i.Condition, i.Quality)).Select(g => $"{g.Count()}× {g.Key.ID} ({g.Key.Condition:0.##}, q{g.Key.Quality})")));
+            sb.AppendLine("shopping list: " + string.Join(", ", World.ShopList.items.Select(i =>
+            {
+                ShopListItemDataEx ex = i.AdditionalData;
+                string size = ex == null ? "" : ex.Tire ? $" {ex.Width}/{ex.Profile} R{ex.Size}" : ex.Rim ? $" {ex.Size}\" ET{ex.ET}"
+                    : ex.LicensePlate ? " plate " + ex.LicensePlateName : "";
+                return $"{i.Amount}× {i.ID}{size}";
+            })));
+            sb.AppendLine($"cursor {Cursor.lockState}, {(Cursor.visible ? "visible" : "hidden")}");
+            bool takes = UnityEngine.EventSystems.EventSystem.current.GetComponents<UnityEngine.EventSystems.BaseInputModule>().Any(m => m.enabled);
+            sb.AppendLine("game UI takes clicks: " + (takes ? "yes" : "no"));
+            return sb.ToString();
+        }
+    }
+
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length != 1)
+            {
+                Console.Error.WriteLine("usage: dotnet run --project example -- GARAGE.json < COMMANDS.txt");
+                return 2;
+            }
+            var host = new Host(args[0]);
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) continue;
+                Console.WriteLine("> " + line.Trim());
+                Console.Write(host.Run(line));
+            }
+            MelonHost.Quit();
+            return 0;
+        }
+    }
+}
