@@ -69,9 +69,16 @@ namespace PartsEstimate.Example
         public string Run(string line)
         {
             int hash = line.IndexOf('#');
-            string[] a = (hash >= 0 ? line.Substring(0, hash) : line).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            string cmd = (hash >= 0 ? line.Substring(0, hash) : line).Trim();
+            string[] a = cmd.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (a.Length == 0) return "";
-            string rest = string.Join(" ", a.Skip(1));
+            // A drawn text as typed, spaces kept: what follows the command word, less the last words.
+            string Text(int numbers)
+            {
+                string t = cmd.Substring(a[0].Length).Trim();
+                for (int i = 0; i < numbers; i++) t = t.Substring(0, t.LastIndexOf(' ')).TrimEnd();
+                return t;
+            }
             int N(int i) => int.Parse(a[i], CultureInfo.InvariantCulture);
             switch (a[0])
             {
@@ -84,18 +91,19 @@ namespace PartsEstimate.Example
                     return "";
                 case "click":
                 {
-                    GUI.Drawn b = Find("button", rest);
-                    if (b == null) return $"no button '{rest}' on the screen\n";
+                    GUI.Drawn b = Find("button", Text(0));
+                    if (b == null) return $"no button '{Text(0)}' on the screen\n";
                     Vector2 c = Centre(b);
                     PointAt(c);
                     Frame(Mouse(EventType.MouseDown, c), Mouse(EventType.MouseUp, c));
+                    Frame();   // the panels show what the click changed
                     return "";
                 }
                 case "drag":
                 case "scroll":
                 {
                     int tail = a[0] == "drag" ? 2 : 1;
-                    string text = string.Join(" ", a.Skip(1).Take(a.Length - 1 - tail));
+                    string text = Text(tail);
                     GUI.Drawn l = Find("label", text);
                     if (l == null) return $"no label '{text}' on the screen\n";
                     Vector2 c = Centre(l);
@@ -156,15 +164,19 @@ namespace PartsEstimate.Example
             }
         }
 
-        /// <summary>What the last frame drew, a line per row, top to bottom.</summary>
+        /// <summary>What the last frame drew, in drawing order (panel by panel, top to bottom),
+        /// the things drawn at one height on one line.</summary>
         public string ScreenText()
         {
             var sb = new StringBuilder();
-            var shown = drawn.Where(d => !string.IsNullOrEmpty(d.Text) || d.Kind == "button");
-            foreach (var row in shown.GroupBy(d => (int)Math.Round(d.Rect.y / 2f)).OrderBy(g => g.Key))
-                sb.AppendLine(string.Join("  |  ", row.Select(d =>
-                    d.Kind == "button" ? "[" + d.Text + (d.Enabled ? "" : " (off)") + "]" : d.Kind == "texture" ? "<" + d.Text + ">" : d.Text)));
-            return sb.ToString();
+            float rowY = float.NaN;
+            foreach (GUI.Drawn d in drawn.Where(d => !string.IsNullOrEmpty(d.Text) || d.Kind == "button"))
+            {
+                if (Math.Abs(d.Rect.y - rowY) < 4f) sb.Append("  |  ");
+                else { if (sb.Length > 0) sb.AppendLine(); rowY = d.Rect.y; }
+                sb.Append(d.Kind == "button" ? "[" + d.Text + (d.Enabled ? "" : " (off)") + "]" : d.Kind == "texture" ? "<" + d.Text + ">" : d.Text);
+            }
+            return sb.Length > 0 ? sb.AppendLine().ToString() : "";
         }
 
         public static string State()
@@ -203,7 +215,9 @@ namespace PartsEstimate.Example
             {
                 if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) continue;
                 Console.WriteLine("> " + line.Trim());
-                Console.Write(host.Run(line));
+                try { Console.Write(host.Run(line)); }
+                catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException)
+                { Console.WriteLine("can't read that command: " + e.Message); }
             }
             MelonHost.Quit();
             return 0;
