@@ -314,9 +314,9 @@ namespace CMS.UI.Windows
         public SpecialGroup specialGroup;
         public float currentPrice;
 
-        /// <summary>The screen shows its total for the amount; the host sets the shop's figures first.</summary>
+        /// <summary>The screen shows its figures; the host has set them (currentPrice: the total for the amount).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void UpdatePrice() { currentPrice = Math.Max(0f, currentPrice); }
+        public void UpdatePrice() { }
     }
 
     public enum PathTestDescType { Start, Running, Result }
