@@ -349,6 +349,13 @@ namespace CMS.Data
         public static readonly List<Inventory> Inventories = new List<Inventory>();
         public static List<CarLoader> Cars = new List<CarLoader>();
 
+        static World()
+        {
+            Windows.windows[WindowID.ShopList] = ShopList; Windows.windows[WindowID.ShopBuy] = ShopBuy; Windows.windows[WindowID.PathTest] = PathTestWindow;
+            UnityEngine.EventSystems.EventSystem.current = new UnityEngine.EventSystems.EventSystem();
+            UnityEngine.EventSystems.EventSystem.current.gameObject.components.Add(new UnityEngine.EventSystems.BaseInputModule());
+        }
+
         public static void Load(string path) => LoadJson(File.ReadAllText(path));
 
         public static void LoadJson(string json)
@@ -416,13 +423,7 @@ namespace CMS.Data
 
             Game.pointed = CarAt(I(root, "pointed")); Game.lastCar = CarAt(I(root, "lastCar"));
             Windows.open.Clear();
-            Windows.windows[WindowID.ShopList] = ShopList; Windows.windows[WindowID.ShopBuy] = ShopBuy; Windows.windows[WindowID.PathTest] = PathTestWindow;
             TrackManager.Instance = null;
-            if (UnityEngine.EventSystems.EventSystem.current == null)
-            {
-                UnityEngine.EventSystems.EventSystem.current = new UnityEngine.EventSystems.EventSystem();
-                UnityEngine.EventSystems.EventSystem.current.gameObject.components.Add(new UnityEngine.EventSystems.BaseInputModule());
-            }
         }
 
         /// <summary>Car N of the garage file, counting from 1; null for 0 or none.</summary>
