@@ -123,11 +123,12 @@ namespace PartsEstimate.Example
                 {
                     ShopBuyWindow w = World.ShopBuy;
                     w.itemID = a[1]; w.currentAmount = N(2); w.currentPrice = float.Parse(a[3], CultureInfo.InvariantCulture);
-                    w.specialGroup = a.Length > 4 && a[4] == "tire" ? SpecialGroup.Tire : a.Length > 4 && a[4] == "rim" ? SpecialGroup.Rim : SpecialGroup.None;
-                    w.currentWidth = w.specialGroup == SpecialGroup.Tire ? N(5) : 0;
-                    w.currentProfile = w.specialGroup == SpecialGroup.Tire ? N(6) : 0;
-                    w.currentSize = w.specialGroup == SpecialGroup.Tire ? N(7) : w.specialGroup == SpecialGroup.Rim ? N(5) : 0;
-                    w.currentET = w.specialGroup == SpecialGroup.Rim ? N(6) : 0;
+                    bool tire = a.Length > 4 && a[4] == "tire", rim = a.Length > 4 && a[4] == "rim";
+                    w.specialGroup = tire ? SpecialGroup.Tire : rim ? SpecialGroup.Rim : SpecialGroup.None;
+                    w.currentWidth = tire ? N(5) : 0;
+                    w.currentProfile = tire ? N(6) : 0;
+                    w.currentSize = tire ? N(7) : rim ? N(5) : 0;
+                    w.currentET = rim ? N(6) : 0;
                     World.Windows.open.Add(WindowID.ShopBuy);
                     w.UpdatePrice();
                     return "";
