@@ -126,15 +126,22 @@ namespace PartsEstimate
             // -1 tells the caller there was no list window, as opposed to nothing needing adding.
             if (list == null) return (-1, 0);
             Dictionary<string, int> already = ShopListAmounts(list);
+            // What was on the list before this call, and how much of it has been reported as there.
+            Dictionary<string, int> before = new Dictionary<string, int>(already), counted = new Dictionary<string, int>();
             int added = 0, have = 0;
             foreach (EstItem it in items)
             {
-                int n;
+                int n, was, got;
                 already.TryGetValue(it.Key, out n);
+                before.TryGetValue(it.Key, out was);
+                counted.TryGetValue(it.Key, out got);
                 // This can be zero or negative, and then nothing is added. For example, wanting 4
                 // with 1 on the list adds 3 and reports 1 already there.
                 int need = it.Qty - n;
-                have += Math.Min(it.Qty, n);
+                // Only units that were on the list before this call count as there, each once.
+                int h = Math.Max(0, Math.Min(it.Qty, was) - got);
+                have += h;
+                counted[it.Key] = got + h;
                 for (int i = 0; i < need; i++)
                 {
                     // One call per unit. A failure stops this item only; the other items are still

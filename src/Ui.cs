@@ -28,6 +28,7 @@ namespace PartsEstimate
         private GUIStyle perfButton, perfLabel, perfBig;
         private float cartH = 320f;
         private float clearArmedUntil = -1f;
+        private string clearArmedKey = "";
         private float lastScale = 1f;
         private bool failed;
         private string dragging;
@@ -319,8 +320,8 @@ namespace PartsEstimate
                 float bw6 = (iw - 6f) / 2f;
                 if (GUI.Button(new Rect(x + Pad, cy, bw6, 28f), "Send to shopping list", smallButton))
                     SendToShoppingList(t.Key);
-                // Clearing is confirmed by a second click within 3 seconds.
-                bool armed = Time.unscaledTime < clearArmedUntil;
+                // Clearing is confirmed by a second click on the same estimate within 3 seconds.
+                bool armed = Time.unscaledTime < clearArmedUntil && clearArmedKey == t.Key;
                 if (GUI.Button(new Rect(x + Pad + bw6 + 6f, cy, bw6, 28f),
                         armed ? "Click again to clear all" : "Clear this estimate", smallButton))
                 {
@@ -331,7 +332,10 @@ namespace PartsEstimate
                         EstimateMod.SetToast("Cleared the " + t.CarName + " estimate");
                     }
                     else
+                    {
                         clearArmedUntil = Time.unscaledTime + 3f;
+                        clearArmedKey = t.Key;
+                    }
                 }
                 GUI.enabled = true;
                 cy += 32f;

@@ -52,6 +52,11 @@ namespace PartsEstimate.Tests
             Assert.Contains("E\tjob101\tMustang\nT\tbrake_pad\t2\t", s.UserFile("PartsEstimate.txt"));
             Assert.Contains("T\tmustang-door_front_left\t1\t", s.UserFile("PartsEstimate.txt"));
             Assert.Contains("SelectedJob = \"job101\"", s.UserFile("MelonPreferences.cfg"));
+
+            // A part found in two tasks: the units this add put on the list don't count as already there.
+            var twice = new Session();
+            twice.Garage = twice.Garage.Replace("\"body_repair\", \"parts\": [ ", "\"body_repair\", \"parts\": [ { \"id\": \"brake_pad\", \"found\": true }, ");
+            Assert.Contains("shopping list: added 3, already there 0", twice.Run("key F7\nkey F6\n"));
         }
 
         [Fact]
@@ -113,6 +118,12 @@ namespace PartsEstimate.Tests
             Assert.Contains("Cleared the Miata estimate", output);
             Assert.Contains("No parts yet", output);
             Assert.DoesNotContain("carmiata@1", s.UserFile("PartsEstimate.txt"));
+
+            // Arming the clear on one estimate doesn't arm it on the next.
+            var other = new Session();
+            other.WriteUserFile("PartsEstimate.txt", MiataEstimate + "E\tcarcorolla@2\tCorolla\nT\tmuffler\t1\t0\t0\t0\t0\t0\t0\t0\t\n");
+            other.Run("open ShopMenu\nwait 0.2\nclick Clear this estimate\nclick >\nclick Click again\n");
+            Assert.Contains("E\tcarcorolla@2\tCorolla", other.UserFile("PartsEstimate.txt"));
         }
 
         [Fact]
