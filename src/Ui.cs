@@ -176,7 +176,7 @@ namespace PartsEstimate
             Clamp(ref x, ref y, CartW, curH, sw, sh);
             // The drag area stops short of the four title buttons (4 × TitleH) so they still get
             // their clicks.
-            Drag("cart", new Rect(x, y, CartW - TitleH * 4f, TitleH), ref x, ref y,
+            Drag("cart", new Rect(x, y, CartW - TitleButtonsW, TitleH), ref x, ref y,
                  EstimateMod.CartX, EstimateMod.CartY);
             cartRect = new Rect(x, y, CartW, curH);
 
@@ -187,7 +187,7 @@ namespace PartsEstimate
                 : "Shopping cart · " + Plural(c.Lines.Sum(l => l.Qty), "item");
             if (EstimateMod.CartFolded)
                 head += " · " + Money(c.Total, c.AllExact);
-            GUI.Label(new Rect(x + Pad, y, CartW - Pad - TitleH * 4f, TitleH), head, title);
+            GUI.Label(new Rect(x + Pad, y, CartW - Pad - TitleButtonsW, TitleH), head, title);
             if (TitleButtons(x, y, CartW, ref EstimateMod.CartFolded))
             {
                 EstimateMod.CloseCart();
@@ -207,7 +207,7 @@ namespace PartsEstimate
             string sel = editing ? t.Label : "Off · game shopping list";
             // No usable mouse: hint that the key cycles as well
             if (!mouse)
-                sel += $"   ({EstimateMod.JobKey.ToString()} to switch)";
+                sel += $"   ({EstimateMod.JobKey} to switch)";
             GUI.Label(new Rect(x + Pad + 34f, cy, iw - 68f, 24f), sel, center);
             cy += 30f;
 
@@ -317,12 +317,12 @@ namespace PartsEstimate
             {
                 cy += 2f;
                 GUI.enabled = c.Lines.Count > 0;
-                float bw6 = (iw - 6f) / 2f;
-                if (GUI.Button(new Rect(x + Pad, cy, bw6, 28f), "Send to shopping list", smallButton))
+                float halfW = (iw - 6f) / 2f;
+                if (GUI.Button(new Rect(x + Pad, cy, halfW, 28f), "Send to shopping list", smallButton))
                     SendToShoppingList(t.Key);
                 // Clearing is confirmed by a second click on the same estimate within 3 seconds.
                 bool armed = Time.unscaledTime < clearArmedUntil && clearArmedKey == t.Key;
-                if (GUI.Button(new Rect(x + Pad + bw6 + 6f, cy, bw6, 28f),
+                if (GUI.Button(new Rect(x + Pad + halfW + 6f, cy, halfW, 28f),
                         armed ? "Click again to clear all" : "Clear this estimate", smallButton))
                 {
                     if (armed)
@@ -347,10 +347,10 @@ namespace PartsEstimate
                     // "All stock" needs at least one performance line; "All performance" needs at
                     // least one upgradable part.
                     GUI.enabled = c.PerfLines > 0;
-                    if (GUI.Button(new Rect(x + Pad, cy, bw6, 28f), "All stock", smallButton))
+                    if (GUI.Button(new Rect(x + Pad, cy, halfW, 28f), "All stock", smallButton))
                         Estimates.SetAllPerf(t.Key, false);
                     GUI.enabled = c.Upgradable > 0;
-                    if (GUI.Button(new Rect(x + Pad + bw6 + 6f, cy, bw6, 28f), "All performance", smallButton))
+                    if (GUI.Button(new Rect(x + Pad + halfW + 6f, cy, halfW, 28f), "All performance", smallButton))
                         Estimates.SetAllPerf(t.Key, true);
                     GUI.enabled = true;
                     cy += 32f;
@@ -445,7 +445,7 @@ namespace PartsEstimate
             {
                 // A null plan means it hasn't been read yet; otherwise the plan's own error is
                 // shown.
-                GUI.Label(new Rect(x + Pad, cy, iw, LineH), (p != null ? p.Error : null) ?? "Reading the engine stand…", bad);
+                GUI.Label(new Rect(x + Pad, cy, iw, LineH), p?.Error ?? "Reading the engine stand…", bad);
                 cy += LineH;
                 GUI.Label(new Rect(x + Pad, cy, iw, LineH), "Put an engine block on the engine stand, then open this again.", labelDim);
                 // Both branches advance cy by the same 176 units (error: 20 + 156; plan: 3 × 20 +
@@ -484,7 +484,7 @@ namespace PartsEstimate
             }
 
             cy += 8f;
-            if (GUI.Button(new Rect(x + Pad, cy, iw, 30f), "Close (Esc / " + EstimateMod.EngineKey.ToString() + ")", smallButton))
+            if (GUI.Button(new Rect(x + Pad, cy, iw, 30f), "Close (Esc / " + EstimateMod.EngineKey + ")", smallButton))
             {
                 EngineBuilder.Close();
                 return;
@@ -522,13 +522,13 @@ namespace PartsEstimate
         {
             // The four buttons are laid out leftward from the right edge, TitleH apart, X last.
             float cx = x + w - TitleButtonsW;
-            if (GUI.Button(new Rect(cx, y, TitleH, TitleH), "−", this.close))
+            if (GUI.Button(new Rect(cx, y, TitleH, TitleH), "−", close))
                 EstimateMod.ChangeScale(-0.1f);
-            if (GUI.Button(new Rect(cx + TitleH, y, TitleH, TitleH), "+", this.close))
+            if (GUI.Button(new Rect(cx + TitleH, y, TitleH, TitleH), "+", close))
                 EstimateMod.ChangeScale(0.1f);
-            if (GUI.Button(new Rect(cx + TitleH * 2f, y, TitleH, TitleH), folded ? "^" : "_", this.close))
+            if (GUI.Button(new Rect(cx + TitleH * 2f, y, TitleH, TitleH), folded ? "^" : "_", close))
                 folded = !folded;
-            return GUI.Button(new Rect(cx + TitleH * 3f, y, TitleH, TitleH), "X", this.close);
+            return GUI.Button(new Rect(cx + TitleH * 3f, y, TitleH, TitleH), "X", close);
         }
 
 
@@ -653,13 +653,13 @@ namespace PartsEstimate
             if (EstimateMod.ReportFolded)
                 h = TitleH;
             Clamp(ref x, ref y, ReportW, h, sw, sh);
-            Drag("report", new Rect(x, y, ReportW - TitleH * 4f, TitleH), ref x, ref y,
+            Drag("report", new Rect(x, y, ReportW - TitleButtonsW, TitleH), ref x, ref y,
                  EstimateMod.ReportX, EstimateMod.ReportY);
             reportRect = new Rect(x, y, ReportW, h);
 
             GUI.DrawTexture(new Rect(x, y, ReportW, h), panelTex);
             GUI.DrawTexture(new Rect(x, y, ReportW, TitleH), titleTex);
-            GUI.Label(new Rect(x + Pad, y, ReportW - Pad - TitleH * 4f, TitleH),
+            GUI.Label(new Rect(x + Pad, y, ReportW - Pad - TitleButtonsW, TitleH),
                 "Estimate report · " + r.Title + (EstimateMod.ReportFolded ? " · " + Money(r.Total, r.AllExact) : ""), title);
             if (TitleButtons(x, y, ReportW, ref EstimateMod.ReportFolded))
             {
@@ -770,7 +770,7 @@ namespace PartsEstimate
             }
             else
                 GUI.Label(new Rect(x + Pad, cy + 5f, iw, LineH),
-                    $"{EstimateMod.AddKey.ToString()} add all to estimate + shopping list · {EstimateMod.ReportKey.ToString()} close", labelDim);
+                    $"{EstimateMod.AddKey} add all to estimate + shopping list · {EstimateMod.ReportKey} close", labelDim);
             cy += 36f;
             // With the cart visible the toast already shows there, so it isn't shown twice.
             if (ToastActive && !EstimateMod.CartVisible())
@@ -856,9 +856,7 @@ namespace PartsEstimate
             Color cream = new Color(0.92f, 0.93f, 0.95f);
             Color dim = new Color(0.62f, 0.64f, 0.68f);
 
-            // The font size takes CartMaxLines, so changing the line cap also changes this size
-            // (14); title does the same.
-            label = new GUIStyle(GUI.skin.label) { fontSize = CartMaxLines, alignment = TextAnchor.MiddleLeft, clipping = TextClipping.Clip, wordWrap = false };
+            label = new GUIStyle(GUI.skin.label) { fontSize = 14, alignment = TextAnchor.MiddleLeft, clipping = TextClipping.Clip, wordWrap = false };
             label.normal.textColor = cream;
             labelDim = new GUIStyle(label);
             labelDim.normal.textColor = dim;
@@ -881,11 +879,11 @@ namespace PartsEstimate
             bad = new GUIStyle(right) { fontStyle = FontStyle.Bold, wordWrap = true };
             bad.normal.textColor = new Color(1f, 0.45f, 0.40f);
 
-            title = new GUIStyle(GUI.skin.label) { fontSize = CartMaxLines, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft,
+            title = new GUIStyle(GUI.skin.label) { fontSize = 14, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft,
                 clipping = TextClipping.Clip };
             title.normal.textColor = Color.white;
             // [-][+] resize, [_] fold, [X] close, in the titlebar.
-            close = new GUIStyle(GUI.skin.label) { fontSize = ReportMaxLines, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
+            close = new GUIStyle(GUI.skin.label) { fontSize = 16, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter };
             close.normal.textColor = Color.white;
             close.hover.textColor = new Color(0.1f, 0.1f, 0.1f);
 
