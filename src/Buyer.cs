@@ -43,7 +43,7 @@ namespace PartsEstimate
                     if (pick == null || pick.gameObject.name.IndexOf("ware", StringComparison.OrdinalIgnoreCase) >= 0
                         && n.IndexOf("ware", StringComparison.OrdinalIgnoreCase) < 0) pick = inv;
                 }
-                EstimateMod.Log.Msg("Inventories found: " + string.Join(", ", names) + "; using " + (pick?.gameObject.name));
+                EstimateMod.Log.Msg("Inventories found: " + string.Join(", ", names) + "; using " + pick?.gameObject.name);
                 inventory = pick;
             }
             catch (Exception e) { EstimateMod.Log.Warning("Couldn't find the inventory: " + e.Message); }
@@ -69,9 +69,9 @@ namespace PartsEstimate
                     q.TryGetValue(it.Quality, out int c); q[it.Quality] = c + 1;
                 }
                 if (q.Count > 0)
-                    newQuality = Enumerable.First(Enumerable.OrderByDescending(q, kv => kv.Value)).Key;
+                    newQuality = q.OrderByDescending(kv => kv.Value).First().Key;
                 EstimateMod.Log.Msg("New parts in inventory by quality: "
-                    + (q.Count == 0 ? "none" : string.Join(", ", Enumerable.Select(q, kv => $"q{kv.Key}×{kv.Value}"))));
+                    + (q.Count == 0 ? "none" : string.Join(", ", q.Select(kv => $"q{kv.Key}×{kv.Value}"))));
             }
             catch (Exception e) { EstimateMod.Log.Warning("Couldn't read part quality: " + e.Message); }
         }
@@ -226,13 +226,13 @@ namespace PartsEstimate
                     var tex = spr != null ? spr.texture : null;
                     if (img == null || !img.isActiveAndEnabled || tex == null)
                     {
-                        var tex2 = c3d.UICursor ?? c3d.NormalCursor; // fallback: the cursor texture at the mouse
-                        if (tex2 == null) return;
-                        var mp2 = Input.mousePosition; // screen, bottom-left zero
+                        var cursorTex = c3d.UICursor ?? c3d.NormalCursor; // fallback: the cursor texture at the mouse
+                        if (cursorTex == null) return;
+                        var mouse = Input.mousePosition; // screen, bottom-left zero
                         // Mouse y counts from the bottom and GUI y from the top: with height 1080,
                         // mouse y 1000 draws at 80.
-                        GUI.DrawTexture(new Rect(mp2.x, Screen.height - mp2.y, tex2.width, tex2.height), tex2);
-                        if (!logged) { logged = true; EstimateMod.Log.Msg($"Drawing the game cursor over the panels (fallback {tex2.name})"); }
+                        GUI.DrawTexture(new Rect(mouse.x, Screen.height - mouse.y, cursorTex.width, cursorTex.height), cursorTex);
+                        if (!logged) { logged = true; EstimateMod.Log.Msg($"Drawing the game cursor over the panels (fallback {cursorTex.name})"); }
                         return;
                     }
                     var corners = new Il2CppStructArray<Vector3>(4);
@@ -247,10 +247,10 @@ namespace PartsEstimate
                     // The image's screen rect, with the top-left origin GUI uses.
                     var r = new Rect(bl.x, Screen.height - tr.y, tr.x - bl.x, tr.y - bl.y);
                     // Only the sprite's part of the texture, in normalized coordinates.
-                    var tr2 = spr.textureRect;
+                    var texRect = spr.textureRect;
                     // E.g. a sprite at x 64 in a 256-wide texture starts at u 0.25.
-                    var uv = new Rect(tr2.x / tex.width, tr2.y / tex.height,
-                                      tr2.width / tex.width, tr2.height / tex.height);
+                    var uv = new Rect(texRect.x / tex.width, texRect.y / tex.height,
+                                      texRect.width / tex.width, texRect.height / tex.height);
                     GUI.color = img.color; // the image's own tint
                     GUI.DrawTextureWithTexCoords(r, tex, uv, true);
                     if (!logged) { logged = true; EstimateMod.Log.Msg($"Drawing the game cursor over the panels ({tex.name}, {r.width:0}x{r.height:0})"); }

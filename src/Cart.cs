@@ -66,7 +66,7 @@ internal sealed class Cart
                     c.Upgradable++;
                     // Extra per unit times quantity: unit 200, performance 350, qty 2 adds 300. It
                     // goes negative when the performance part prices lower.
-                    c.UpgradeExtra += (Pricing.Unit(perf).Item1 - unit) * it.Qty;
+                    c.UpgradeExtra += (Pricing.Unit(perf).Unit - unit) * it.Qty;
                 }
             }
             c.Lines.Add(line);

@@ -170,28 +170,27 @@ namespace PartsEstimate
             foreach (KeyValuePair<string, int> kv in plan.Need)
             {
                 plan.Parts += kv.Value;
-                var unit = Pricing.Unit(kv.Key);
-                int code = unit.Item1; bool known = unit.Item2;
+                var (unit, known) = Pricing.Unit(kv.Key);
                 // Unpriced parts still count in Parts but stay out of both totals.
-                if (code <= 0) { plan.Unpriced += kv.Value; continue; }
-                plan.StockTotal += code * kv.Value;
+                if (unit <= 0) { plan.Unpriced += kv.Value; continue; }
+                plan.StockTotal += unit * kv.Value;
                 if (!known) plan.StockExact = false;
 
                 string p = Tuning.PerformanceFor(kv.Key);
-                int pcode = 0; bool pknown = true;
-                if (p != null) { var punit = Pricing.Unit(p); pcode = punit.Item1; pknown = punit.Item2; }
-                if (p == null || pcode <= 0)
+                int perfUnit = 0; bool perfKnown = true;
+                if (p != null) (perfUnit, perfKnown) = Pricing.Unit(p);
+                if (p == null || perfUnit <= 0)
                 {
                     // Example: 3 of a part at stock 100 with no priced performance version add 300
                     // to both totals. With a performance price of 250 they add 750 to PerfTotal
                     // and 3 to PerfParts.
-                    plan.PerfTotal += code * kv.Value;   // stock is the fallback
+                    plan.PerfTotal += unit * kv.Value;   // stock is the fallback
                     if (!known) plan.PerfExact = false;
                 }
                 else
                 {
-                    plan.PerfTotal += pcode * kv.Value; plan.PerfParts += kv.Value;
-                    if (!pknown) plan.PerfExact = false;
+                    plan.PerfTotal += perfUnit * kv.Value; plan.PerfParts += kv.Value;
+                    if (!perfKnown) plan.PerfExact = false;
                 }
             }
             if (log)

@@ -156,7 +156,7 @@ internal sealed class Report
         float threshold = Mathf.Clamp01(EstimateMod.WornBelow.Value);
         r.Subtitle = $"Your car · examined parts below {threshold * 100:0}%";
 
-        var tested = TestedGroups.TryGetValue(CarKey(car), out var t) ? t : null;
+        TestedGroups.TryGetValue(CarKey(car), out var tested);
 
         // The car's part cache, filled first when it is still empty.
         Il2CppReferenceArray<PartScript> parts = null;
