@@ -281,13 +281,13 @@ namespace PartsEstimate
                 return;
             }
             var est = Estimates.GetOrCreate(r.Key, r.Title);
-            var ids = new List<EstItem>();
+            var items = new List<EstItem>();
             int filled = 0, skipped = 0;
             foreach (var g in r.Groups)
                 foreach (var l in g.Lines)
                 {
                     var item = new EstItem { Id = l.Id, Qty = l.Qty };
-                    ids.Add(item);
+                    items.Add(item);
                     // The gap between what the report asks for and what was added is counted as
                     // already there. For example, Qty 4 with 1 added gives 1 filled and 3 skipped.
                     int added = Estimates.AddAtLeast(est, item);
@@ -303,14 +303,14 @@ namespace PartsEstimate
 
             // Also put it on the shopping list itself so the shop looks for it,
             // the same way they do one at a time from the cart.
-            var (added2, noted) = Game.AddToShoppingList(ids);
+            var (listAdded, listHad) = Game.AddToShoppingList(items);
 
-            var line1 = filled == 0 ? "estimate already had them" : $"{filled} added to the estimate";
+            var estimateNote = filled == 0 ? "estimate already had them" : $"{filled} added to the estimate";
             // A negative count means the shopping list couldn't be reached from here.
-            var line2 = added2 < 0 ? "shopping list not available here" :
-                        added2 == 0 ? "shopping list already had them" : $"{added2} put on the shopping list";
-            SetToast(r.Title + ": " + line1 + " · " + line2);
-            Log.Msg($"Report -> estimate {r.Key}: added {filled}, already there {skipped}; shopping list: added {added2}, already there {noted}");
+            var listNote = listAdded < 0 ? "shopping list not available here" :
+                               listAdded == 0 ? "shopping list already had them" : $"{listAdded} put on the shopping list";
+            SetToast(r.Title + ": " + estimateNote + " · " + listNote);
+            Log.Msg($"Report -> estimate {r.Key}: added {filled}, already there {skipped}; shopping list: added {listAdded}, already there {listHad}");
             RefreshSoon();
         }
 

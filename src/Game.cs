@@ -36,7 +36,7 @@ namespace PartsEstimate
             catch { return false; }
         }
 
-        internal static CMS.UI.Windows.ShopListWindow ShopList()
+        internal static ShopListWindow ShopList()
         {
             try
             {
@@ -48,7 +48,7 @@ namespace PartsEstimate
                 Window w = wm.GetWindowByID(WindowID.ShopList);
                 // The window manager hands back the base Window type, and the IL2CPP object has to
                 // be cast to reach the list's own members.
-                return w == null ? null : w.TryCast<CMS.UI.Windows.ShopListWindow>();
+                return w == null ? null : w.TryCast<ShopListWindow>();
             }
             catch { return null; }
         }
@@ -67,7 +67,7 @@ namespace PartsEstimate
 
         /// <summary>What is already on the shopping list, counted by item key.
         /// Licence plates are left out.</summary>
-        internal static Dictionary<string, int> ShopListAmounts(CMS.UI.Windows.ShopListWindow list)
+        internal static Dictionary<string, int> ShopListAmounts(ShopListWindow list)
         {
             // Counts are keyed by Pricing.Key, so the same tyre in two sizes counts as two
             // different items.
@@ -122,7 +122,7 @@ namespace PartsEstimate
         /// how many were added, and how many were already there.</summary>
         internal static (int Added, int Have) AddToShoppingList(IEnumerable<EstItem> items)
         {
-            CMS.UI.Windows.ShopListWindow list = ShopList();
+            ShopListWindow list = ShopList();
             // -1 tells the caller there was no list window, as opposed to nothing needing adding.
             if (list == null) return (-1, 0);
             Dictionary<string, int> already = ShopListAmounts(list);
